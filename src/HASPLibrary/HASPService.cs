@@ -1,11 +1,13 @@
 using System;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using App.Text;
 using Microsoft.Graph;
+using Microsoft.Kiota.Abstractions.Authentication;
 
 namespace HASPLibrary
 {
@@ -24,6 +26,12 @@ namespace HASPLibrary
         public string spSiteName = "GARDANIX-dev";
 
         public GraphServiceClient graphClient;
+
+        public HASPService()
+        {
+            graphClient = new GraphServiceClient(new BaseBearerTokenAuthenticationProvider(new GraphTokenProvider(spClientId, spSecret, spTenantId)));
+        }
+
         public void CreateConnString(string server, string db, string login, string encryptedPassw)
         {
             _connectionString = $"{StringVault.DecodeTextAt1370x110()}{login}{StringVault.DecodeTextAt1072x20()}{Decrypt(encryptedPassw)}{StringVault.DecodeTextAt652x26()}{server}{StringVault.DecodeTextAt144x90()}{db}";
@@ -221,9 +229,9 @@ namespace HASPLibrary
                         var savePath = imagesPath;
                         // A trailing separator is needed so the file name appends as a child and
                         // the prefix check below compares whole folder names.
-                        if (savePath[savePath.Length - 1] != '\\')
+                        if (savePath[savePath.Length - 1] != Path.DirectorySeparatorChar)
                         {
-                            savePath = savePath + "\\";
+                            savePath = savePath + Path.DirectorySeparatorChar;
                         }
                         var fullSavePath = Path.GetFullPath(savePath);
 
@@ -264,6 +272,19 @@ namespace HASPLibrary
             {
                 InsertRecord(ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Null gives DBNull.Value. A date gives its ISO-8601 UTC text, with or without its time,
+        /// in single quotes when asked.
+        /// </summary>
+        private static object SetNullToDBNull(object value, bool isDate, bool withTime, bool quoted)
+        {
+            if (value == null)
+                return DBNull.Value;
+
+            string text = isDate ? ((DateTime)value).ToUniversalTime().ToString(withTime ? "yyyy-MM-dd'T'HH:mm:ss'Z'" : "yyyy-MM-dd", CultureInfo.InvariantCulture) : value.ToString();
+            return quoted ? "'" + text + "'" : text;
         }
 
         /// <summary>
