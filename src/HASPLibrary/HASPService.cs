@@ -43,8 +43,9 @@ namespace HASPLibrary
         /// </summary>
         private static string Decrypt(string cipherText)
         {
-            string key = "<aes-key-placeholder>";
-            string i_v = "<aes-iv-placeholder>";
+            // Sample key and IV only: a deployment puts its own here.
+            string key = "SAMPLE-KEY-replace-me-32-bytes!!";
+            string i_v = "SAMPLE-IV-16byte";
 
             try
             {
@@ -310,6 +311,8 @@ namespace HASPLibrary
                             comm.Parameters.Add("@FullName", System.Data.SqlDbType.NVarChar).Value = SetNullToDBNull(
                                 DateTime.Now, true, true, false);
                             comm.Parameters.Add("@MyCell", System.Data.SqlDbType.NVarChar).Value = message;
+                            comm.Parameters.AddWithValue("@AccountDataLtdId", DBNull.Value);
+                            comm.Parameters.AddWithValue("@CEcontractid", DBNull.Value);
 
                             comm.ExecuteNonQuery();
                         }
