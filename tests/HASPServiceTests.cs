@@ -58,7 +58,7 @@ namespace HASPLibrary.Tests
             var siteId = await service.GetSiteId(service.spSiteName);
             Assert.Equal("site-" + service.spSiteName, siteId);
             Assert.Equal("drive-" + service.spSiteName, await service.GetDriveId(siteId, ""));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetSiteId("no such site"));
+            Assert.Equal("", await service.GetSiteId("no such site"));
         }
 
         [Fact]
@@ -102,23 +102,23 @@ namespace HASPLibrary.Tests
         [Fact]
         public void DownloadImagesLogsAFailureIntoTheTable()
         {
+            // The stand-in has no content for a folder, so downloading this one fails.
+            Directory.CreateDirectory(Path.Combine(Setting("HASP_DRIVE"), "Фотографии", "sub"));
             var before = LogRows().Length;
-            var refused = Service();
-            refused.spSiteName = "no such site";
+            var refused = Service(NewFolder());
             refused.CreateConnString(Setting("HASP_SQL_SERVER"), Setting("HASP_SQL_DB"), Setting("HASP_SQL_LOGIN"), "00112233445566778899AABBCCDDEEFF");
             refused.DownloadImages(null);
             Thread.Sleep(3000);
             Assert.Equal(before, LogRows().Length);
 
-            var service = Service();
-            service.spSiteName = "no such site";
+            var service = Service(NewFolder());
             service.CreateConnString(Setting("HASP_SQL_SERVER"), Setting("HASP_SQL_DB"), Setting("HASP_SQL_LOGIN"), Setting("HASP_SQL_PASSWORD"));
             var start = DateTime.UtcNow.AddSeconds(-1);
             service.DownloadImages(null);
             WaitFor(() => LogRows().Length == before + 1);
             var row = LogRows()[before].Split('|');
             Assert.InRange(DateTime.Parse(row[0], null, System.Globalization.DateTimeStyles.AdjustToUniversal), start, DateTime.UtcNow);
-            Assert.Equal("Sequence contains no elements", row[1]);
+            Assert.Equal("sub is a folder and has no content", row[1]);
         }
     }
 }

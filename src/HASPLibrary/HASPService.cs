@@ -130,8 +130,8 @@ namespace HASPLibrary
             if (paginatedSites != null)
             {
                 // Only the first search match is used, so the site name should be specific enough
-                // to rank the wanted site first.
-                siteId = paginatedSites.Value.First().Id;
+                // to rank the wanted site first. No match leaves the empty string.
+                siteId = paginatedSites.Value.FirstOrDefault()?.Id ?? string.Empty;
             }
             return siteId;
         }
