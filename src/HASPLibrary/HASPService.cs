@@ -45,7 +45,7 @@ namespace HASPLibrary
         {
             // Sample key and IV only: a deployment puts its own here.
             string key = "SAMPLE-KEY-replace-me-32-bytes!!";
-            string i_v = "SAMPLE-IV-16byte";
+            string iv = "SAMPLE-IV-16byte";
 
             try
             {
@@ -55,18 +55,18 @@ namespace HASPLibrary
                     // lengths of these strings must match those sizes or the try block falls
                     // through to the empty result.
                     aesAlg.Key = Encoding.UTF8.GetBytes(key);
-                    aesAlg.IV = Encoding.UTF8.GetBytes(i_v);
+                    aesAlg.IV = Encoding.UTF8.GetBytes(iv);
 
                     var decryptor = aesAlg.CreateDecryptor(aesAlg.Key, aesAlg.IV);
 
                     // The cipher text is expected as hex, two characters per byte.
-                    var publicationsAsBytes = FromHex(cipherText);
-                    using (var memoryStream = new MemoryStream(publicationsAsBytes))
+                    var cipherBytes = FromHex(cipherText);
+                    using (var memoryStream = new MemoryStream(cipherBytes))
                     using (var cryptoStream = new System.Security.Cryptography.CryptoStream(memoryStream, decryptor, System.Security.Cryptography.CryptoStreamMode.Read))
                     {
-                        using (var encryptedPartReader = new StreamReader(cryptoStream))
+                        using (var plainTextReader = new StreamReader(cryptoStream))
                         {
-                            return encryptedPartReader.ReadToEnd();
+                            return plainTextReader.ReadToEnd();
                         }
                     }
                 }
