@@ -148,12 +148,12 @@ namespace HASPLibrary
 
             for (int i = 0; i < folders.Length; i++)
             {
-                Microsoft.Graph.Models.DriveItemCollectionResponse drive;
+                Microsoft.Graph.Models.DriveItemCollectionResponse items;
                 // The first level is looked up without a parent, and each later level is looked up
                 // against the Id of the folder found just before it.
                 if (folder == null)
                 {
-                    drive = await graphClient.Drives[driveId].Items
+                    items = await graphClient.Drives[driveId].Items
                         .GetAsync((requestConfiguration) =>
                         {
                             requestConfiguration.QueryParameters.Filter = $"name eq '{folders[i].Trim()}'";
@@ -161,7 +161,7 @@ namespace HASPLibrary
                 }
                 else
                 {
-                    drive = await graphClient.Drives[driveId].Items
+                    items = await graphClient.Drives[driveId].Items
                         .GetAsync((requestConfiguration) =>
                         {
                             requestConfiguration.QueryParameters.Filter = $"name eq '{folders[i].Trim()}{StringVault.DecodeTextAt774x58()}{folder.Id}'";
@@ -170,7 +170,7 @@ namespace HASPLibrary
 
                 // When no item matches, a folder is created. The first level is created at the
                 // drive level and the others are created as children of the previous folder.
-                if (drive.Value.Count == 0)
+                if (items.Value.Count == 0)
                 {
                     var myDriveItem = new Microsoft.Graph.Models.DriveItem
                     {
@@ -193,7 +193,7 @@ namespace HASPLibrary
                 else
                 {
                     // With several matches the first one returned is used.
-                    folder = drive.Value.First();
+                    folder = items.Value.First();
                 }
             }
 
