@@ -219,12 +219,12 @@ namespace HASPLibrary
                         }
 
                         var driveId = await GetDriveId(siteId, "");
-                        var folderID = await GetFolderByFolderName(driveId, "Фотографии");
+                        var folder = await GetFolderByFolderName(driveId, "Фотографии");
 
                         var images = await graphClient.Drives[driveId].Items
                             .GetAsync((requestConfiguration) =>
                             {
-                                requestConfiguration.QueryParameters.Filter = StringVault.DecodeTextAt786x46() + folderID.Id + "'" + myFilter;
+                                requestConfiguration.QueryParameters.Filter = StringVault.DecodeTextAt786x46() + folder.Id + "'" + myFilter;
                             });
 
                         var savePath = imagesPath;
