@@ -37,9 +37,8 @@ namespace App.Text
             // A client credentials request takes one resource scope for the application's granted
             // permissions.
             string[] scopes = new string[] { StringVault.DecodeTextAt904x72() };
-            var acquireTokenParam = confidentialClientApplication.AcquireTokenForClient(scopes);
             Microsoft.Identity.Client.AuthenticationResult authenticationResult =
-                acquireTokenParam.ExecuteAsync().Result;
+                confidentialClientApplication.AcquireTokenForClient(scopes).ExecuteAsync().Result;
 
             return Task.FromResult(authenticationResult.AccessToken);
         }
